@@ -82,9 +82,9 @@ public sealed class UdpBroadcastSource(
                 candidates[normalizedUri.AbsoluteUri] = new DiscoveryCandidate(
                     normalizedUri,
                     DiscoveryMethod.UdpBroadcast,
-                    ConfidenceScore: 0,
-                    AnnouncedFactoryId: announcement.FactoryId,
-                    AnnouncedFactoryName: announcement.FactoryName);
+                    Priority: 0,
+                    ExpectedFactoryId: announcement.FactoryId,
+                    ExpectedFactoryName: announcement.FactoryName);
             }
             catch (OperationCanceledException) when (windowCancellation.IsCancellationRequested)
             {

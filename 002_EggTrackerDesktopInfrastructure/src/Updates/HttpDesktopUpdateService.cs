@@ -43,7 +43,8 @@ public sealed class HttpDesktopUpdateService : IDesktopUpdateService
                 : null;
         }
         catch (Exception exception) when (
-            exception is HttpRequestException or TaskCanceledException or OperationCanceledException)
+            exception is HttpRequestException or TaskCanceledException or OperationCanceledException
+            or JsonException)
         {
             return null;
         }

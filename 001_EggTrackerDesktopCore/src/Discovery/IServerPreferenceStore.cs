@@ -1,0 +1,8 @@
+namespace EggTracker.Desktop.Core.Discovery;
+
+public interface IServerPreferenceStore
+{
+    Task<Uri?> GetLastServerAsync(CancellationToken cancellationToken);
+
+    Task SaveLastServerAsync(EggTrackerServer server, CancellationToken cancellationToken);
+}
