@@ -12,6 +12,7 @@ WebApplication app = WebApplication.Create(args);
 IConfiguration stub = app.Configuration.GetSection("Stub");
 string packagePath = stub["PackagePath"]!;
 byte[] package = File.ReadAllBytes(packagePath);
+string packageSha256 = Convert.ToHexString(SHA256.HashData(package));
 byte[] Announce(string baseUrl) => EggTrackerDiscoveryProtocol.SerializeResponse(
     new DiscoveryAnnouncement(EggTrackerDiscoveryProtocol.Protocol, baseUrl, stub["FactoryId"], stub["FactoryName"]));
 
@@ -20,7 +21,7 @@ app.MapGet("/api/discovery", (HttpRequest request) =>
 app.MapGet("/desktop/v1/releases/latest", () => new DesktopReleaseManifest(
     1, stub["Channel"]!, stub["Platform"]!, stub["Version"]!, File.GetLastWriteTimeUtc(packagePath),
     new Uri(new Uri(stub["BaseUrl"]!), "desktop/v1/packages/package.zip"),
-    Convert.ToHexString(SHA256.HashData(package)), package.Length, false, "Стенд EggTracker"));
+    packageSha256, package.Length, false, "Стенд EggTracker"));
 app.MapGet("/desktop/v1/packages/package.zip", () => Results.File(package, "application/zip"));
 
 _ = Task.Run(async () =>
