@@ -108,7 +108,9 @@ public sealed class HttpDesktopUpdateService : IDesktopUpdateService
         if (!string.Equals(actual, update.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Контрольная сумма обновления не совпадает.");
         // package.zip appears only after size and hash both match; overwrite replaces an earlier
-        // download of the same version.
+        // download of the same version. The file is closed first, as its FileShare.None handle
+        // blocks the move on Windows.
+        await destination.DisposeAsync();
         File.Move(temporaryPath, packagePath, overwrite: true);
         return packagePath;
     }
