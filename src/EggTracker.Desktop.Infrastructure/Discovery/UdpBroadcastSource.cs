@@ -27,7 +27,7 @@ public sealed class UdpBroadcastSource(
         // Binding to an ephemeral port before sending lets replies come back to this socket.
         udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
 
-        byte[] request = Encoding.ASCII.GetBytes("EGGTRACKER_DISCOVER_V1");
+        byte[] request = Encoding.ASCII.GetBytes(EggTrackerDiscoveryProtocol.Request);
         // The set keeps a target from being sent twice when a subnet's broadcast address repeats
         // one already listed.
         HashSet<IPAddress> targets =
