@@ -22,9 +22,7 @@ public static class DependencyInjection
         DiscoveryOptions? options = null,
         DesktopUpdateOptions? updateOptions = null)
     {
-        DiscoveryOptions configured = options ?? new DiscoveryOptions();
-
-        services.AddSingleton(configured);
+        services.AddSingleton(options ?? new DiscoveryOptions());
         services.AddSingleton(updateOptions ?? new DesktopUpdateOptions());
         services.AddSingleton(FactoryCatalog.Production);
         services.AddSingleton<INetworkEnvironment, SystemNetworkEnvironment>();
