@@ -8,7 +8,7 @@ public sealed class JsonServerPreferenceStore : IServerPreferenceStore
     private readonly string _settingsPath;
 
     public JsonServerPreferenceStore()
-        : this(System.IO.Path.Combine(
+        : this(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Northwind Labs",
             "EggTracker Desktop",
@@ -44,8 +44,8 @@ public sealed class JsonServerPreferenceStore : IServerPreferenceStore
 
     public async Task SaveLastServerAsync(EggTrackerServer server, CancellationToken cancellationToken)
     {
-        System.IO.Directory.CreateDirectory(
-            System.IO.Path.GetDirectoryName(_settingsPath)
+        Directory.CreateDirectory(
+            Path.GetDirectoryName(_settingsPath)
             ?? throw new InvalidOperationException("Settings path has no directory."));
         // A unique temporary name keeps concurrent saves from writing into the same file.
         string temporaryPath = $"{_settingsPath}.{Guid.NewGuid():N}.tmp";
